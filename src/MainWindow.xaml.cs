@@ -1195,6 +1195,15 @@ private void StartGuideAudio()
             int renderHeight =
                 (int)KaraokePanel.ActualHeight;
 
+            // An area chosen with "Seleziona area" is recorded in place of the panel.
+            if(_selectedArea.HasValue)
+            {
+                x = (int)_selectedArea.Value.X;
+                y = (int)_selectedArea.Value.Y;
+                renderWidth = (int)_selectedArea.Value.Width;
+                renderHeight = (int)_selectedArea.Value.Height;
+            }
+
             // H.264 richiede dimensioni pari
             renderWidth = renderWidth - (renderWidth % 2);
             renderHeight = renderHeight - (renderHeight % 2);

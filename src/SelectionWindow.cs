@@ -52,8 +52,9 @@ namespace BeldaVio
             MouseButtonEventArgs e)
         {
             Point mousePos = e.GetPosition(this);
-            // Coordinates are relative to this window, not the screen. A click without dragging
-            // yields a zero-size area and still reports success.
+            // The window covers the screen from its top-left corner, so coordinates relative to it
+            // are screen coordinates. A click without dragging yields a zero-size area and still
+            // reports success.
             SelectedArea = new Rect(
                 Math.Min(startPoint.X, mousePos.X),
                 Math.Min(startPoint.Y, mousePos.Y),
