@@ -935,6 +935,9 @@ private void StartGuideAudio()
                     PrgProgress.Value = 100;
                     TxtPercent.Text = "100%";
                     LblStatus.Text = "Completato";
+                    LblFinalAudio.Text =
+                    "Base: " +
+                    Path.GetFileName(output);
 
                     BtnStart.IsEnabled = true;
                     BtnStop.IsEnabled = true;
