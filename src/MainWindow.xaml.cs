@@ -174,13 +174,15 @@ namespace BeldaVio
         finish != null)
         {
 
-            // Every press first repaints the whole document white with no background. This clears
-            // the previous word's highlight before the new one is drawn, and it also covers the
-            // gray preview line.
+            // Every press first repaints the current block's text white with no background. This
+            // clears the previous word's highlight before the new one is drawn. The range ends at
+            // _fullText's end, so the gray preview line keeps its color.
             TextRange fullRange =
             new TextRange(
                 TxtScript.Document.ContentStart,
-                TxtScript.Document.ContentEnd);
+                GetTextPositionAtOffset(
+                    TxtScript.Document.ContentStart,
+                    _fullText.Length)!);
 
             fullRange.ApplyPropertyValue(
                 TextElement.ForegroundProperty,
