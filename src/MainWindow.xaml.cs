@@ -109,11 +109,17 @@ namespace BeldaVio
         private bool _animatedHighlight = true;
         private System.Windows.Media.Color _glowColor = Colors.Yellow;
 
+        // True while a word is being highlighted. Presses that arrive meanwhile are ignored, so
+        // two calls never match the same word.
+        private bool _isHighlighting = false;
+
         private async void MainWindow_KeyDown(object sender,KeyEventArgs e)
         {
-            if(e.Key == Key.Right)
+            if(e.Key == Key.Right && !_isHighlighting)
             {
-            HighlightNextWord();
+            _isHighlighting = true;
+            await HighlightNextWord();
+            _isHighlighting = false;
             }
         }
 
@@ -381,6 +387,8 @@ private void StartGuideAudio()
                 _recordingProcess!.StandardInput.WriteLine("q");
 
                 _recordingProcess.WaitForExit();
+                _recordingProcess.Dispose();
+                _recordingProcess = null;
 
                 // controllo esistenza file
                 if(_recordedVideoPath == null ||
@@ -445,7 +453,7 @@ private void StartGuideAudio()
                     $"\"{FinalVideo}\"";
 
                 // esecuzione FFmpeg
-                Process ffmpegProcess =
+                using Process ffmpegProcess =
                     new Process();
 
                 ffmpegProcess.StartInfo.FileName =
@@ -465,6 +473,17 @@ private void StartGuideAudio()
                 ffmpegProcess.Start();
 
                 ffmpegProcess.WaitForExit();
+
+                // On failure the temporary recording is kept, since it is the only copy.
+                if(ffmpegProcess.ExitCode != 0)
+                {
+                    MessageBox.Show(
+                        $"FFmpeg ha terminato con ExitCode {ffmpegProcess.ExitCode}\n\n" +
+                        "Registrazione conservata:\n" +
+                        _recordedVideoPath);
+
+                    return;
+                }
 
                 LblStatus.Text =
                 "Video finale creato:\n\n" +
@@ -526,7 +545,7 @@ private void StartGuideAudio()
                     SaveDemoCounter();
 
                     // Not awaited. The click handler returns while the separation runs, and
-                    // RemoveVocals reports its own errors.
+                    // ElaboraAudio and RemoveVocals report their own errors.
                     _ = ElaboraAudio(dialog);
                     
             }
@@ -662,8 +681,22 @@ private void StartGuideAudio()
             "Guida: " +
             Path.GetFileName(_guideAudioPath);
 
-            var file =
+            TagLib.File file;
+            try
+            {
+                file =
                 TagLib.File.Create(_guideAudioPath);
+            }
+            catch(Exception ex)
+            {
+                MessageBox.Show(
+                    ex.Message,
+                    "Errore",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+
+                return;
+            }
             
             directory =
             Path.GetDirectoryName(_guideAudioPath);
@@ -848,8 +881,8 @@ private void StartGuideAudio()
 
                 await process.WaitForExitAsync();
 
-                // A non-zero exit code goes to the catch block, which shows the error and
-                // re-enables the buttons.
+                // A non-zero exit code goes to the catch block, which shows the error and leaves
+                // Start and Stop disabled, since no backing track was made.
                 if(process.ExitCode != 0)
                     throw new Exception(
                         $"Demucs ha terminato con ExitCode {process.ExitCode}");
@@ -956,8 +989,8 @@ private void StartGuideAudio()
                 Dispatcher.Invoke(() =>
                 {
                     LblStatus.Text = "Errore";
-                    BtnStart.IsEnabled = true;
-                    BtnStop.IsEnabled = true;
+                    BtnStart.IsEnabled = false;
+                    BtnStop.IsEnabled = false;
                 });
 
                 MessageBox.Show(
@@ -1215,8 +1248,10 @@ private void StartGuideAudio()
 
             // gdigrab records a screen rectangle, not the control itself. Any window covering the
             // panel is recorded too. ultrafast keeps capture at 30 fps, and the merge re-encodes
-            // afterwards.
+            // afterwards. -y overwrites a temporary video kept by an earlier failed merge, where
+            // FFmpeg would otherwise wait on its overwrite prompt.
             string args =
+                $"-y " +
                 $"-f gdigrab " +
                 $"-framerate 30 " +
                 $"-offset_x {x} " +
