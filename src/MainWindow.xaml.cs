@@ -60,7 +60,7 @@ namespace BeldaVio
 
             // PreviewKeyDown tunnels, so the window sees Right before the read-only RichTextBox
             // does. e.Handled stays false, so the key still reaches the focused control.
-            this.PreviewKeyDown += MainWindow_KeyDown;
+            this.PreviewKeyDown += MainWindow_PreviewKeyDown;
 
             TxtScript.Document.TextAlignment = TextAlignment.Center;
 
@@ -113,7 +113,7 @@ namespace BeldaVio
         // two calls never match the same word.
         private bool _isHighlighting = false;
 
-        private async void MainWindow_KeyDown(object sender,KeyEventArgs e)
+        private async void MainWindow_PreviewKeyDown(object sender,KeyEventArgs e)
         {
             if(e.Key == Key.Right && !_isHighlighting)
             {
