@@ -1210,7 +1210,6 @@ private void StartGuideAudio()
             _recordedVideoPath = System.IO.Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
                 audioName + "_temp.mp4");
-                string finalVideo =_recordedVideoPath;
 
             string ffmpegPath = System.IO.Path.Combine(
                 AppDomain.CurrentDomain.BaseDirectory,
@@ -1261,7 +1260,7 @@ private void StartGuideAudio()
                 $"-c:v libx264 " +
                 $"-pix_fmt yuv420p " +
                 $"-preset ultrafast " +
-                $"\"{finalVideo}\"";
+                $"\"{_recordedVideoPath}\"";
 
             if(!System.IO.File.Exists(ffmpegPath))
             {
@@ -1281,8 +1280,6 @@ private void StartGuideAudio()
             _recordingProcess.StartInfo.RedirectStandardInput = true;
             _recordingProcess.Start();
 
-            _recordedVideoPath = finalVideo;
- 
              LblStatus.Text =
             "Registrazione in corso...";
 
