@@ -404,8 +404,7 @@ private void StartGuideAudio()
                 BtnStop.IsEnabled = false;
                 LblStatus.Text = "Registrazione Terminata";
 
-                string? FinalVideo =
-                    _recordedVideoPath;
+                string finalVideo;
 
                 string audioName =
                 System.IO.Path.GetFileNameWithoutExtension(
@@ -417,14 +416,14 @@ private void StartGuideAudio()
                 if(!string.IsNullOrWhiteSpace(
                     _outputVideoPath))
                 {
-                    FinalVideo =
+                    finalVideo =
                     System.IO.Path.Combine(
                         _outputVideoPath,
                         audioName + ".mp4");
                 }
                 else
                 {
-                    FinalVideo =
+                    finalVideo =
                     System.IO.Path.Combine(
                         Environment.GetFolderPath(
                             Environment.SpecialFolder.DesktopDirectory),
@@ -450,7 +449,7 @@ private void StartGuideAudio()
 
                     $"-shortest " +
 
-                    $"\"{FinalVideo}\"";
+                    $"\"{finalVideo}\"";
 
                 // esecuzione FFmpeg
                 using Process ffmpegProcess =
@@ -487,11 +486,11 @@ private void StartGuideAudio()
 
                 LblStatus.Text =
                 "Video finale creato:\n\n" +
-                FinalVideo;
+                finalVideo;
 
                 MessageBox.Show(
                     "Video finale creato:\n\n" +
-                    FinalVideo);
+                    finalVideo);
 
                 // ====================================
                 // ELIMINA VIDEO TEMPORANEO
@@ -502,9 +501,6 @@ private void StartGuideAudio()
                 {
                     System.IO.File.Delete(_recordedVideoPath);
                 }
-
-                ffmpegProcess.WaitForExit();
-
             }
             catch(Exception ex)
             {
